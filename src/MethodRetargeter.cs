@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using APIUpdater.Framework.Configuration;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using System.Linq;
+using Unity.Cecil.Visitor;
+
+namespace AssemblyUpdater.Steps
+{
+	/// <summary>
+	/// Retargets instance calls to another instance method, moving the original receiver into the
+	/// argument list.
+	/// </summary>
+	public class MethodRetargeter : MemberReferenceReplacer
+	{
+		protected override IEnumerable<MemberReferenceReplacementConfig> ConfiguredUpdates
+		{
+			get { return updateContext.Configuration.MethodRetargets; }
+		}
+
+		protected override void ApplyReplacement(MethodReference methodReference, MemberReferenceReplacementConfig replacement, Context context, MethodDefinition resolvedReplacement, Instruction inst)
+		{
+			PostProcessors.Add(() =>
+			{
+				var body = MethodBodyFrom(context);
+				if (!methodReference.HasThis || resolvedReplacement.IsStatic)
+					return;
+
+				var il = body.GetILProcessor();
+				// Arguments are stored in reverse, so tempVars[0] holds the last parameter; the
+				// receiver is stored after them.
+				var tempVars = PopArgumentsFromStack(methodReference, inst, il);
+				var argumentVars = PopCallTargetReferenceFromStack(methodReference, inst, il);
+
+				// The reload order (tempVars[1], receiver, tempVars[0]) expects exactly two
+				// parameters; with fewer, the index goes out of range.
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, tempVars[1]));
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentVars));
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, tempVars[0]));
+				inst.Operand = updateContext.Assembly.MainModule.Import(resolvedReplacement);
+			});
+		}
+
+		static VariableDefinition PopCallTargetReferenceFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+		{
+			return PopFromStackStoringInLocalVar(methodReference.DeclaringType, inst, il, "newTarget");
+		}
+
+		static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+		{
+			var tempVars = new List<VariableDefinition>();
+			// Locals are popped last-argument-first because the last argument sits on top of the
+			// stack.
+			foreach (var p in methodReference.Parameters.Reverse())
+			{
+				var tempVar = PopFromStackStoringInLocalVar(p.ParameterType, inst, il);
+				tempVars.Add(tempVar);
+			}
+			return tempVars;
+		}
+
+		static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
+		{
+			var var = new VariableDefinition(varName ?? string.Empty, variableType);
+			il.Body.Variables.Add(var);
+			il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, var));
+			return var;
+		}
+	}
+}
