@@ -69,9 +69,7 @@ namespace AssemblyUpdater.Steps
 				return;
 
 			var other = fieldReference.DeclaringType.AsReferenceSpec();
-			// SingleOrDefault throws if two configured updates match the same declaring type, so
-			// each declaring type may appear only once.
-			var replacement = ConfiguredUpdates.SingleOrDefault(c => c.Source.DeclaringType.Matches(other));
+			var replacement = ConfiguredUpdates.SingleOrDefault(c => c.Source.DeclaringType.Matches(other) && c.Source.MemberName == fieldReference.Name);
 			if (replacement == null)
 				return;
 
