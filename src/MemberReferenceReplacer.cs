@@ -131,6 +131,9 @@ namespace AssemblyUpdater.Steps
 				}
 				else
 				{
+					// A static (extension) target can't be reached by the callvirt that called an instance method.
+					if (resolvedReplacement.IsStatic && inst.OpCode == OpCodes.Callvirt)
+						inst.OpCode = OpCodes.Call;
 					inst.Operand = updateContext.Assembly.MainModule.Import(resolvedReplacement);
 				}
 				// Runs after the swap so that a pop inserted after inst follows the new call and
@@ -184,7 +187,7 @@ namespace AssemblyUpdater.Steps
 		{
 			// Instance replacements are only allowed on the original declaring type; moving an
 			// instance member to another type throws.
-			if(!resolved.IsStatic && resolved.DeclaringType.FullName != replacement.Target.DeclaringType.FullyQualifiedName
+			if(!resolved.IsStatic && resolved.DeclaringType.FullName != replacement.Source.DeclaringType.FullyQualifiedName
 				&& !string.IsNullOrWhiteSpace(replacement.Target.TypeName))
 			{
 				throw new Exception($"Non static member replacement ('{replacement.Target}') is not supported in current version.");
