@@ -24,6 +24,7 @@ namespace AssemblyUpdater.Steps
 			if (ilCall.OpCode.Code != Code.Call && ilCall.OpCode.Code != Code.Calli && ilCall.OpCode.Code != Code.Callvirt)
 				return;
 
+			updateContext.RequireUpdate = true;
 			PostProcessors.Add(() =>
 			{
 				var method = methodReference.Clone();
