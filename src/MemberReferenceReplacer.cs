@@ -73,9 +73,6 @@ namespace AssemblyUpdater.Steps
 			if (replacement == null)
 				return;
 
-			if (fieldReference.Name != replacement.Source.MemberName)
-				return;
-
 			ApplyUpdateIfNotInVerifyMode(() =>
 			{
 				var fixedFieldName = replacement.Target.MemberName;
