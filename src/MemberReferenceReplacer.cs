@@ -120,10 +120,19 @@ namespace AssemblyUpdater.Steps
 				var il = body.GetILProcessor();
 
 				// Going from an instance call to a plain static helper leaves the receiver on the
-				// stack, so a pop is inserted before the call to discard it.
+				// stack beneath the arguments, so the arguments are stored in locals, a pop discards
+				// the receiver and the arguments are reloaded. An ldftn has no arguments on the stack.
 				if (methodReference.HasThis && resolvedReplacement.IsStatic && !resolvedReplacement.IsExtensionMethod())
 				{
+					var argumentVars = inst.OpCode == OpCodes.Ldftn ? new VariableDefinition[0] : methodReference.Parameters.Reverse().Select(p => new VariableDefinition(p.ParameterType)).ToArray();
+					foreach (var argumentVar in argumentVars)
+					{
+						body.Variables.Add(argumentVar);
+						il.InsertBefore(inst, il.Create(OpCodes.Stloc, argumentVar));
+					}
 					il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
+					foreach (var argumentVar in argumentVars.Reverse())
+						il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentVar));
 					inst = ReplaceInstanceMemberWithStatic(inst, il, resolvedReplacement);
 				}
 				else

@@ -55,10 +55,11 @@ namespace AssemblyUpdater.Tests
 			Assert.Equal(0, Update(string.Join("\n",
 				"MemberReference Ns.Api::Old(System.Int32) -> Ns.Helpers::New(*)",
 				"MemberReference Ns.Api::Label -> Ns.Helpers::Label",
+				"MemberReference Ns.Api::OldName -> Ns.Helpers::Note",
 				"MemberReference Ns.Api::Twice(System.Int32) -> Ns.ApiExtensions::Twice(Ns.Api,*)",
 				"MemberReference Ns.Api::Reset() -> [System.Runtime]System.Int32 Ns.Api::Clear()",
 				"MemberReference Ns.Api::Count() -> [System.Runtime]System.Single Ns.Api::Measure()")));
-			Assert.Equal("helper2 static label 6 2 clear", Call("Replace"));
+			Assert.Equal("helper2 static label 6 2 clear note", Call("Replace"));
 		}
 
 		[Fact]

@@ -25,6 +25,7 @@ namespace Ns
 	{
 		public static string New(int x) { return "helper" + x; }
 		public static string Label { get { return "static label"; } }
+		public static string Note { get; set; }
 	}
 
 	public static class ApiExtensions

@@ -17,8 +17,9 @@ namespace Client
 		public static string Replace()
 		{
 			var api = new Api();
+			api.OldName = "note";
 			api.Reset();
-			return Api.Old(2) + " " + api.Label + " " + api.Twice(3) + " " + api.Count() + " " + api.Log;
+			return Api.Old(2) + " " + api.Label + " " + api.Twice(3) + " " + api.Count() + " " + api.Log + " " + api.OldName;
 		}
 
 		public static string Retarget()
