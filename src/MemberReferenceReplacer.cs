@@ -226,11 +226,11 @@ namespace AssemblyUpdater.Steps
 			if (resolvedTargetType == null)
 				return null;
 
-			var supplanter = resolvedTargetType.Properties.SingleOrDefault(p => replacement.Target.Matches(p.AsReferenceSpec()));
-			if(supplanter != null)
+			var replacementProperty = resolvedTargetType.Properties.SingleOrDefault(p => replacement.Target.Matches(p.AsReferenceSpec()));
+			if(replacementProperty != null)
 			{
 				// A void original is taken as a setter call and anything else as a getter call.
-				return originalMethod.ReturnType == TypeSystem.Void ? supplanter.SetMethod : supplanter.GetMethod;
+				return originalMethod.ReturnType == TypeSystem.Void ? replacementProperty.SetMethod : replacementProperty.GetMethod;
 			}
 			
 			var methodName = replacement.Target.MemberName;

@@ -30,12 +30,12 @@ namespace AssemblyUpdater.Steps
 				// Arguments are stored in reverse, so tempVars[0] holds the last parameter; the
 				// receiver is stored after them.
 				var tempVars = PopArgumentsFromStack(methodReference, inst, il);
-				var argumentVars = PopCallTargetReferenceFromStack(methodReference, inst, il);
+				var callTargetVar = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
 				// The reload order (tempVars[1], receiver, tempVars[0]) expects exactly two
 				// parameters; with fewer, the index goes out of range.
 				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, tempVars[1]));
-				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentVars));
+				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, callTargetVar));
 				il.InsertBefore(inst, il.Create(OpCodes.Ldloc, tempVars[0]));
 				inst.Operand = updateContext.Assembly.MainModule.Import(resolvedReplacement);
 			});
@@ -61,10 +61,10 @@ namespace AssemblyUpdater.Steps
 
 		static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
 		{
-			var var = new VariableDefinition(varName ?? string.Empty, variableType);
-			il.Body.Variables.Add(var);
-			il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, var));
-			return var;
+			var variable = new VariableDefinition(varName ?? string.Empty, variableType);
+			il.Body.Variables.Add(variable);
+			il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, variable));
+			return variable;
 		}
 	}
 }
