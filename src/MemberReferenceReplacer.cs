@@ -5,6 +5,7 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Rocks;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Unity.Cecil.Visitor;
@@ -17,7 +18,7 @@ namespace AssemblyUpdater.Steps
 	/// </summary>
 	public class MemberReferenceReplacer : PostProcessAssemblyUpdaterStepBase
 	{
-		protected virtual System.Collections.Generic.IEnumerable<MemberReferenceReplacementConfig> ConfiguredUpdates
+		protected virtual IEnumerable<MemberReferenceReplacementConfig> ConfiguredUpdates
 		{
 			get { return updateContext.Configuration.MemberReferencesToReplace; }
 		}
@@ -75,8 +76,7 @@ namespace AssemblyUpdater.Steps
 
 			ApplyUpdateIfNotInVerifyMode(() =>
 			{
-				var fixedFieldName = replacement.Target.MemberName;
-				inst.Operand = fieldReference.CloneWithName(fixedFieldName);
+				inst.Operand = fieldReference.CloneWithName(replacement.Target.MemberName);
 			});
 		}
 
@@ -93,7 +93,7 @@ namespace AssemblyUpdater.Steps
 				// Hack to match C#-like syntax when property accessor gets converted
 				// from MethodReference to InstanceMethod and loses its syntax info.
 				var prop = extraPropertyInfoRegex.Replace(methodReference.FullName, m => 
-					m.Groups["prop_method"].Success | m.Groups["args"].Success ? "" : m.Value
+					m.Groups["prop_method"].Success || m.Groups["args"].Success ? "" : m.Value
 				).Parse();
 				return ConfiguredUpdates
 					.Where(c => !c.Source.IsMethod)
@@ -145,7 +145,7 @@ namespace AssemblyUpdater.Steps
 				// Runs after the swap so that a pop inserted after inst follows the new call and
 				// drops a result the old void call never produced.
 				RebalanceStackIfNeeded(methodReference, resolvedReplacement, il, inst);
-				InjectNumericConversions(methodReference, replacement, MethodBodyFrom(context), inst);
+				InjectNumericConversions(methodReference, replacement, body, inst);
 			});
 		}
 
@@ -237,8 +237,7 @@ namespace AssemblyUpdater.Steps
 			var returnElementType = replacement.Target.ElementType;
 			var reference = new MethodReference(methodName, returnElementType.IsWildcard() ? originalMethod.ReturnType : TypeReferenceFor(returnElementType, resolvedTargetType), resolvedTargetType);
 			AddParametersToReference(reference, originalMethod, replacement, resolvedTargetType);
-			var resolved = updateContext.Assembly.MainModule.Import(reference);
-			return resolved.Resolve();
+			return updateContext.Assembly.MainModule.Import(reference).Resolve();
 		}
 
 		void AddParametersToReference(IMethodSignature reference, MethodReference originalMethod, IUpdateWithTarget replacement, TypeDefinition resolvedTargetType)
@@ -281,9 +280,9 @@ namespace AssemblyUpdater.Steps
 
 		TypeReference TypeReferenceFor(MemberReferenceSpec typeSpec, TypeDefinition resolutionScope)
 		{
-			var resolvingScope = !string.IsNullOrWhiteSpace(typeSpec.DefiningAssembly) ? resolutionScope.Module.AssemblyReferences.FirstOrDefault(ar => ar.Name == typeSpec.DefiningAssembly) : (IMetadataScope)resolutionScope.Scope;
+			var resolvingScope = !string.IsNullOrWhiteSpace(typeSpec.DefiningAssembly) ? resolutionScope.Module.AssemblyReferences.FirstOrDefault(ar => ar.Name == typeSpec.DefiningAssembly) : resolutionScope.Scope;
 			var targetElementType = ResolveTypeDefinition(typeSpec.Namespace, typeSpec.TypeName, updateContext.Assembly.MainModule, resolvingScope);
-			return typeSpec.IsArray ? targetElementType.MakeArrayType() : (TypeReference)targetElementType;
+			return typeSpec.IsArray ? targetElementType.MakeArrayType() : targetElementType;
 		}
 	}
 }

@@ -53,8 +53,7 @@ namespace AssemblyUpdater.Steps
 			// stack.
 			foreach (var p in methodReference.Parameters.Reverse())
 			{
-				var tempVar = PopFromStackStoringInLocalVar(p.ParameterType, inst, il);
-				tempVars.Add(tempVar);
+				tempVars.Add(PopFromStackStoringInLocalVar(p.ParameterType, inst, il));
 			}
 			return tempVars;
 		}
