@@ -124,14 +124,9 @@ namespace AssemblyUpdater.Steps
 				// the receiver and the arguments are reloaded. An ldftn has no arguments on the stack.
 				if (methodReference.HasThis && resolvedReplacement.IsStatic && !resolvedReplacement.IsExtensionMethod())
 				{
-					var argumentVars = inst.OpCode == OpCodes.Ldftn ? new VariableDefinition[0] : methodReference.Parameters.Reverse().Select(p => new VariableDefinition(p.ParameterType)).ToArray();
-					foreach (var argumentVar in argumentVars)
-					{
-						body.Variables.Add(argumentVar);
-						il.InsertBefore(inst, il.Create(OpCodes.Stloc, argumentVar));
-					}
+					var argumentVars = inst.OpCode == OpCodes.Ldftn ? new List<VariableDefinition>() : PopArgumentsFromStack(methodReference, inst, il);
 					il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
-					foreach (var argumentVar in argumentVars.Reverse())
+					foreach (var argumentVar in argumentVars.AsEnumerable().Reverse())
 						il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentVar));
 					inst = ReplaceInstanceMemberWithStatic(inst, il, resolvedReplacement);
 				}
@@ -283,6 +278,26 @@ namespace AssemblyUpdater.Steps
 			var resolvingScope = !string.IsNullOrWhiteSpace(typeSpec.DefiningAssembly) ? resolutionScope.Module.AssemblyReferences.FirstOrDefault(ar => ar.Name == typeSpec.DefiningAssembly) : resolutionScope.Scope;
 			var targetElementType = ResolveTypeDefinition(typeSpec.Namespace, typeSpec.TypeName, updateContext.Assembly.MainModule, resolvingScope);
 			return typeSpec.IsArray ? targetElementType.MakeArrayType() : targetElementType;
+		}
+
+		protected static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+		{
+			var tempVars = new List<VariableDefinition>();
+			// Locals are popped last-argument-first because the last argument sits on top of the
+			// stack.
+			foreach (var p in methodReference.Parameters.Reverse())
+			{
+				tempVars.Add(PopFromStackStoringInLocalVar(p.ParameterType, inst, il));
+			}
+			return tempVars;
+		}
+
+		protected static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
+		{
+			var variable = new VariableDefinition(varName ?? string.Empty, variableType);
+			il.Body.Variables.Add(variable);
+			il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, variable));
+			return variable;
 		}
 	}
 }

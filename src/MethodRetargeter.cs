@@ -45,25 +45,5 @@ namespace AssemblyUpdater.Steps
 		{
 			return PopFromStackStoringInLocalVar(methodReference.DeclaringType, inst, il, "newTarget");
 		}
-
-		static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
-		{
-			var tempVars = new List<VariableDefinition>();
-			// Locals are popped last-argument-first because the last argument sits on top of the
-			// stack.
-			foreach (var p in methodReference.Parameters.Reverse())
-			{
-				tempVars.Add(PopFromStackStoringInLocalVar(p.ParameterType, inst, il));
-			}
-			return tempVars;
-		}
-
-		static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
-		{
-			var variable = new VariableDefinition(varName ?? string.Empty, variableType);
-			il.Body.Variables.Add(variable);
-			il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, variable));
-			return variable;
-		}
 	}
 }
